@@ -54,7 +54,7 @@ namespace System.Deployment.Application
 
         public void AssertApplicationRequirements()
         {
-            if (_deploymentManifest == null || _applicationManifest == null)
+            if (_applicationManifest == null)
                 throw new InvalidOperationException("The manifests have not been downloaded.");
 
             var runtime = DependentAssemblies(_applicationManifest)

@@ -81,7 +81,7 @@ namespace BRIVOVIK.Desktop.App.PushInstall.Tests
             var start = new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,
-                RedirectStandardOutput = true, RedirectStandardError = true
+                RedirectStandardOutput = true
             };
             start.EnvironmentVariables["XDG_DATA_HOME"] = _dataHome;
 
@@ -89,7 +89,7 @@ namespace BRIVOVIK.Desktop.App.PushInstall.Tests
             {
                 var lines = process.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 process.WaitForExit();
-                Assert.True(process.ExitCode == 0, exe + process.StandardError.ReadToEnd());
+                Assert.Equal(0, process.ExitCode);
                 return lines;
             }
         }
