@@ -136,10 +136,13 @@ namespace BRIVOVIK.Desktop.Shared.Certificates
             var certStore = new X509Store(StoreName.My, storeLocation);
             certStore.Open(OpenFlags.ReadOnly);
 
-            return certStore.Certificates.OfType<X509Certificate2>().Any(
+            var hasCertificate = certStore.Certificates.OfType<X509Certificate2>().Any(
                 certificate2 =>
                     CertificateMatches(certificate2, WebSocketSslCertificateName,
                         WebSocketRootCertificateName));
+
+            certStore.Close();
+            return hasCertificate;
         }
 
         private static bool StoreHasSslCertificate(StoreLocation storeLocation, string rootCertificateName = "",string sslCertificateName = ""  )
@@ -147,11 +150,14 @@ namespace BRIVOVIK.Desktop.Shared.Certificates
             var certStore = new X509Store(StoreName.My, storeLocation);
             certStore.Open(OpenFlags.ReadOnly);
 
-            return certStore.Certificates.OfType<X509Certificate2>().Any(
+            var hasCertificate = certStore.Certificates.OfType<X509Certificate2>().Any(
                 certificate2 =>
                     CertificateMatches(certificate2, sslCertificateName !=  string.Empty ? 
                     sslCertificateName : WebSocketSslCertificateName,
                     rootCertificateName != string.Empty ? rootCertificateName : WebSocketRootCertificateName ));
+
+            certStore.Close();
+            return hasCertificate;
         }
 
         private static bool CertificateMatches(X509Certificate2 certificate, string simpleName, string issuerName)
