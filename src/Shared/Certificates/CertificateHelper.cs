@@ -10,7 +10,7 @@ namespace BRIVOVIK.Desktop.Shared.Certificates
     {
         private const string WebSocketRootCertificateName = "BRIVOVIK Desktop CA SHA2 V2.0";
 
-        private List<string> OldRootCertificates = new List<string> { "BRIVOVIK Desktop CA SHA2" };
+        private List<string> OldRootCertificateNames = new List<string> { "BRIVOVIK Desktop CA SHA2" };
         private const string WebSocketSslCertificateName = "127.0.0.1";
         private const string WebSocketSslCertificatePassword = "<pfx-password>";
 
@@ -82,9 +82,9 @@ namespace BRIVOVIK.Desktop.Shared.Certificates
        
         private void RemoveOldRootCertificates()
         {
-            foreach (var cert in OldRootCertificates)
+            foreach (var oldRootCertificateName in OldRootCertificateNames)
             {
-                if (StoreHasSslCertificate(StoreLocation.LocalMachine, cert))
+                if (StoreHasSslCertificate(StoreLocation.LocalMachine, oldRootCertificateName))
                 {
                     var certStore = new X509Store(StoreName.My, StoreLocation.LocalMachine);
 
@@ -92,7 +92,7 @@ namespace BRIVOVIK.Desktop.Shared.Certificates
 
                     var oldCertificate = certStore.Certificates.OfType<X509Certificate2>().FirstOrDefault(
                         certificate2 =>
-                            CertificateMatches(certificate2, WebSocketSslCertificateName, cert));
+                            CertificateMatches(certificate2, WebSocketSslCertificateName, oldRootCertificateName));
 
                     if (oldCertificate != null)
                         certStore.Remove(oldCertificate);
@@ -100,7 +100,7 @@ namespace BRIVOVIK.Desktop.Shared.Certificates
                     certStore.Close();
                 }
 
-                if (StoreHasSslCertificate(StoreLocation.CurrentUser, cert))
+                if (StoreHasSslCertificate(StoreLocation.CurrentUser, oldRootCertificateName))
                 {
                     var certStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 
@@ -108,7 +108,7 @@ namespace BRIVOVIK.Desktop.Shared.Certificates
 
                     var oldCertificate = certStore.Certificates.OfType<X509Certificate2>().FirstOrDefault(
                         certificate2 =>
-                            CertificateMatches(certificate2, WebSocketSslCertificateName, cert));
+                            CertificateMatches(certificate2, WebSocketSslCertificateName, oldRootCertificateName));
 
                     if (oldCertificate != null)
                         certStore.Remove(oldCertificate);
