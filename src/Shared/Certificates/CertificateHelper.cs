@@ -47,12 +47,12 @@ namespace BRIVOVIK.Desktop.Shared.Certificates
             if (rootCertificate != null)
                 AddWebSocketCertificate(StoreName.Root, storeLocation, rootCertificate);
 
-            var certificate2 = certs.FirstOrDefault(x => x.Subject.Contains(WebSocketSslCertificateName));
+            var sslCertificate = certs.FirstOrDefault(x => x.Subject.Contains(WebSocketSslCertificateName));
 
-            if (certificate2 != null)
+            if (sslCertificate != null)
             {
-                AddWebSocketCertificate(StoreName.My, storeLocation, certificate2);
-                return certificate2;
+                AddWebSocketCertificate(StoreName.My, storeLocation, sslCertificate);
+                return sslCertificate;
             }
 
             return null;
@@ -91,8 +91,8 @@ namespace BRIVOVIK.Desktop.Shared.Certificates
                     certStore.Open(OpenFlags.ReadWrite);
 
                     var oldCertificate = certStore.Certificates.OfType<X509Certificate2>().FirstOrDefault(
-                        certificate2 =>
-                            CertificateMatches(certificate2, WebSocketSslCertificateName, oldRootCertificateName));
+                        certificate =>
+                            CertificateMatches(certificate, WebSocketSslCertificateName, oldRootCertificateName));
 
                     if (oldCertificate != null)
                         certStore.Remove(oldCertificate);
@@ -107,8 +107,8 @@ namespace BRIVOVIK.Desktop.Shared.Certificates
                     certStore.Open(OpenFlags.ReadWrite);
 
                     var oldCertificate = certStore.Certificates.OfType<X509Certificate2>().FirstOrDefault(
-                        certificate2 =>
-                            CertificateMatches(certificate2, WebSocketSslCertificateName, oldRootCertificateName));
+                        certificate =>
+                            CertificateMatches(certificate, WebSocketSslCertificateName, oldRootCertificateName));
 
                     if (oldCertificate != null)
                         certStore.Remove(oldCertificate);
@@ -137,8 +137,8 @@ namespace BRIVOVIK.Desktop.Shared.Certificates
             certStore.Open(OpenFlags.ReadOnly);
 
             var hasCertificate = certStore.Certificates.OfType<X509Certificate2>().Any(
-                certificate2 =>
-                    CertificateMatches(certificate2, WebSocketSslCertificateName,
+                certificate =>
+                    CertificateMatches(certificate, WebSocketSslCertificateName,
                         WebSocketRootCertificateName));
 
             certStore.Close();
@@ -151,8 +151,8 @@ namespace BRIVOVIK.Desktop.Shared.Certificates
             certStore.Open(OpenFlags.ReadOnly);
 
             var hasCertificate = certStore.Certificates.OfType<X509Certificate2>().Any(
-                certificate2 =>
-                    CertificateMatches(certificate2, sslCertificateName !=  string.Empty ? 
+                certificate =>
+                    CertificateMatches(certificate, sslCertificateName !=  string.Empty ? 
                     sslCertificateName : WebSocketSslCertificateName,
                     rootCertificateName != string.Empty ? rootCertificateName : WebSocketRootCertificateName ));
 
